@@ -1,0 +1,8 @@
+namespace Dreamland.Launcher;
+
+public enum Language
+{
+    Portuguese,
+    English,
+    Spanish
+}

@@ -1,0 +1,5 @@
+using System.Windows.Forms;
+
+using Dreamland.Launcher.Pages;
+
+namespace Dreamland.Launcher;

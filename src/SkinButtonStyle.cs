@@ -1,0 +1,9 @@
+namespace Dreamland.Launcher;
+
+public enum SkinButtonStyle
+{
+    Menu,
+    Primary,
+    Chrome,
+    Invisible
+}

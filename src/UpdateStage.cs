@@ -1,0 +1,10 @@
+namespace Dreamland.Launcher;
+
+public enum UpdateStage
+{
+    Checking,
+    Downloading,
+    Verifying,
+    Installing,
+    Done
+}
