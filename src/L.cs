@@ -117,6 +117,7 @@ public static class L
     public static string RemovingOldFiles => T("Removendo arquivos antigos...", "Removing old files...", "Eliminando archivos antiguos...");
     public static string Downloading(int files) => T($"Baixando {files} arquivos...", $"Downloading {files} files...", $"Descargando {files} archivos...");
     public static string CheckingDownloads => T("Conferindo os downloads...", "Checking the downloads...", "Comprobando las descargas...");
+    public static string ManifestEmpty => T("O manifesto do servidor está vazio.", "The server's manifest is empty.", "El manifiesto del servidor está vacío.");
     public static string InstallingFiles => T("Instalando os arquivos...", "Installing the files...", "Instalando los archivos...");
     public static string DownloadsFailed(int files, string logFile) =>
         T($"{files} arquivo(s) não puderam ser baixados. Feche e abra o launcher para continuar de onde parou; " +

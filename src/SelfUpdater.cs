@@ -9,7 +9,7 @@ public static class SelfUpdater
 {
    public static Version CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
 
-   private static string ExePath => Environment.ProcessPath ?? throw new InvalidOperationException("Caminho do launcher desconhecido.");
+   private static string ExePath => Installation.RunningExe;
    private static string OldPath => ExePath + ".old";
 
    public static void CleanupPrevious()

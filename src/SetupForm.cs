@@ -112,7 +112,7 @@ public sealed class SetupForm : SkinnedForm
       menu.Items.Add(CreateLanguageMenuItem());
       AddLinkItems(menu, _config);
       menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
-      menu.Show(owner, new Point(buttonBounds.Right, buttonBounds.Top - 4), ToolStripDropDownDirection.AboveLeft);
+      menu.Show(new Point(buttonBounds.Right, buttonBounds.Top - 4), ToolStripDropDownDirection.AboveLeft);
    }
 
    private void UpdateTarget()
@@ -134,8 +134,7 @@ public sealed class SetupForm : SkinnedForm
       using var dialog = new FolderBrowserDialog
       {
          Description = L.BrowseDescription(_config.ShardName),
-         UseDescriptionForTitle = true,
-         InitialDirectory = Directory.Exists(_folder.Text) ? _folder.Text : "",
+         SelectedPath = Directory.Exists(_folder.Text) ? _folder.Text : "",
       };
       if (dialog.ShowDialog(this) == DialogResult.OK)
       {

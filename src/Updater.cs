@@ -32,10 +32,8 @@ public sealed class Updater
 
     private static HttpClient CreateHttp()
     {
-        var handler = new SocketsHttpHandler
+        var handler = new HttpClientHandler
         {
-            ConnectTimeout = ConnectTimeout,
-            PooledConnectionIdleTimeout = TimeSpan.FromSeconds(30),
             AutomaticDecompression = DecompressionMethods.None
         };
         var http = new HttpClient(handler)
@@ -59,8 +57,8 @@ public sealed class Updater
                 using var req = new HttpRequestMessage(HttpMethod.Get, ManifestUri);
                 using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, attemptCts.Token)
                     .ConfigureAwait(false);
-                resp.EnsureSuccessStatusCode();
-                await using var stream = await resp.Content.ReadAsStreamAsync(attemptCts.Token).ConfigureAwait(false);
+                EnsureSuccess(resp);
+                using var stream = await resp.Content.ReadAsStreamAsync(attemptCts.Token).ConfigureAwait(false);
                 return await JsonSerializer.DeserializeAsync<Manifest>(stream, Manifest.JsonOptions, attemptCts.Token)
                     .ConfigureAwait(false)
                     ?? throw new InvalidDataException(L.ManifestEmpty);
@@ -140,10 +138,17 @@ public sealed class Updater
     {
         // 5xx and transport failures mean "try again"; other 4xx mean the request
         // itself is wrong and re-sending it would fail the same way.
-        if (ex is HttpRequestException httpEx && httpEx.StatusCode is { } status)
+        if (ex is HttpRequestException httpEx && httpEx.Data["StatusCode"] is HttpStatusCode status)
             return (int)status >= 500 || status == HttpStatusCode.RequestTimeout
-                || status == HttpStatusCode.TooManyRequests;
+                || (int)status == 429;
         return true;
+    }
+
+    // net48's HttpRequestException has no StatusCode: the status travels in Data for IsRetryable.
+    private static void EnsureSuccess(HttpResponseMessage resp)
+    {
+        if (!resp.IsSuccessStatusCode)
+            throw new HttpRequestException($"{(int)resp.StatusCode} ({resp.ReasonPhrase})") { Data = { ["StatusCode"] = resp.StatusCode } };
     }
 
     private static string Describe(Exception ex, CancellationTokenSource attemptCts)
@@ -231,9 +236,9 @@ public sealed class Updater
         using var heartbeatCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var heartbeat = Task.Run(async () =>
         {
-            using var timer = new PeriodicTimer(HeartbeatInterval);
-            while (await timer.WaitForNextTickAsync(heartbeatCts.Token).ConfigureAwait(false))
+            while (true)
             {
+                await Task.Delay(HeartbeatInterval, heartbeatCts.Token).ConfigureAwait(false);
                 string inFlight;
                 lock (active) inFlight = string.Join(", ", active.Select(a => a.Key + " " + Log.FormatBytes(a.Value)));
                 long done = Interlocked.Read(ref doneBytes);
@@ -414,13 +419,13 @@ public sealed class Updater
                 }
                 else if (resp.StatusCode != HttpStatusCode.PartialContent && resp.StatusCode != HttpStatusCode.OK)
                 {
-                    resp.EnsureSuccessStatusCode();
+                    EnsureSuccess(resp);
                 }
 
                 setFileBytes?.Invoke(offset);
 
-                await using var http = await resp.Content.ReadAsStreamAsync(attemptCts.Token).ConfigureAwait(false);
-                await using (var file = new FileStream(part, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
+                using var http = await resp.Content.ReadAsStreamAsync(attemptCts.Token).ConfigureAwait(false);
+                using (var file = new FileStream(part, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     var buffer = new byte[128 * 1024];
                     while (true)

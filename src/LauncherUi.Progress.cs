@@ -1,5 +1,0 @@
-using System.Windows.Forms;
-
-using Dreamland.Launcher.Pages;
-
-namespace Dreamland.Launcher;
