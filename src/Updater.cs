@@ -425,6 +425,7 @@ public sealed class Updater
                 setFileBytes?.Invoke(offset);
 
                 using var http = await resp.Content.ReadAsStreamAsync(attemptCts.Token).ConfigureAwait(false);
+                Directory.CreateDirectory(Path.GetDirectoryName(part)!);   // a file in a folder the installation lacks yet
                 using (var file = new FileStream(part, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     var buffer = new byte[128 * 1024];
