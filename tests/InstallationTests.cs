@@ -34,6 +34,7 @@ public class InstallationTests
 
             Assert.Equal(Path.Combine(target, "DreamlandLauncher.exe"), exe);
             Assert.Equal(File.ReadAllBytes(Installation.RunningExe), File.ReadAllBytes(exe));
+            Assert.EndsWith(".exe", Installation.RunningExe);   // the program's own exe, not the Mono runtime
             Assert.True(Installation.IsInstalledAt(target));
             Assert.Contains(new Uri(exe).AbsoluteUri, File.ReadAllText(desktop));
             Assert.False(File.Exists(startMenu));
