@@ -149,7 +149,6 @@ public sealed class MainForm : SkinnedForm
          var progress = new Progress<UpdateProgress>(p => { var view = ViewOf(p); Show(() => view); });
          var files = await Task.Run(() => _updater.UpdateAsync(manifest, fullVerify, progress, _closing.Token));
          Show(() => new ProgressView(files > 0 ? L.UpdateInstalled(files, manifest.Version) : L.ReadyToPlay, Gold, Fraction: 1));
-         _busy = false;
          SetState(ready: true, failed: false);
          if (_preferences.AutoLaunch) Play();
       }
@@ -171,7 +170,6 @@ public sealed class MainForm : SkinnedForm
    void Fail(Func<string> reason)
    {
       Show(() => new ProgressView(reason(), Theme.Warning, L.DetailsInLog));
-      _busy = false;
       SetState(ready: false, failed: true);
    }
 

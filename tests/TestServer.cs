@@ -36,6 +36,9 @@ public sealed class TestServer : IDisposable
     public ConcurrentDictionary<string, byte[]> Files { get; } = new();
     public ConcurrentDictionary<string, int> Hits { get; } = new();
 
+    /// <summary>How many requests of a path answer 500 before it is served.</summary>
+    public ConcurrentDictionary<string, int> FailFirst { get; } = new();
+
     /// <summary>Game files served under files/ and a manifest listing them with their real size and SHA-256.</summary>
     public Manifest Publish(Dictionary<string, string> files, string version = "2.0", params string[] dat)
     {
@@ -61,8 +64,12 @@ public sealed class TestServer : IDisposable
     void Handle(HttpListenerContext context)
     {
         var path = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath.TrimStart('/'));
-        Hits.AddOrUpdate(path, 1, (_, n) => n + 1);
-        if (Files.TryGetValue(path, out var body))
+        var hit = Hits.AddOrUpdate(path, 1, (_, n) => n + 1);
+        if (FailFirst.TryGetValue(path, out var failures) && hit <= failures)
+        {
+            context.Response.StatusCode = 500;
+        }
+        else if (Files.TryGetValue(path, out var body))
         {
             context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body, 0, body.Length);

@@ -62,13 +62,19 @@ public class UpdaterTests
     }
 
     [Fact]
-    public async Task ManifestNotFoundIsNotRetried()
+    public async Task ManifestServerErrorIsRetriedNotFoundIsNot()
     {
         using var server = new TestServer();
         using var dir = new TempDir();
+        var updater = new Updater(server.Config(), dir.Path);
 
-        await Assert.ThrowsAsync<HttpRequestException>(() => new Updater(server.Config(), dir.Path).FetchManifestAsync(default));
+        await Assert.ThrowsAsync<HttpRequestException>(() => updater.FetchManifestAsync(default));
         Assert.Equal(1, server.Hits["manifest.json"]);
+
+        server.Publish(new() { ["readme.txt"] = "hello" }, "4.0");
+        server.FailFirst["manifest.json"] = 2;   // the next request (hit 2) answers 500
+        Assert.Equal("4.0", (await updater.FetchManifestAsync(default)).Version);
+        Assert.Equal(3, server.Hits["manifest.json"]);
     }
 
     [Fact]
