@@ -33,8 +33,8 @@ public sealed class MessageDialog : Window
       Background = new SolidColorBrush(Color.FromRgb(0x14, 0x12, 0x10));
       MaxWidth = 620;
 
-      // Error dialogs get a gold title; every other kind gets the warning brush.
-      IBrush titleColor = kind == DialogKind.Error ? SkinWindow.Gold : SkinWindow.Warning;
+      // Info dialogs get a gold title; warnings and errors get the warning brush.
+      IBrush titleColor = kind == DialogKind.Info ? SkinWindow.Gold : SkinWindow.Warning;
 
       StackPanel well = new() { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
       for (int i = 0; i < buttons.Length; i++)

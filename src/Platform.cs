@@ -106,7 +106,10 @@ public static class Platform
          Task<string> stdout = p.StandardOutput.ReadToEndAsync();
          Task<string> stderr = p.StandardError.ReadToEndAsync();
          if (!p.WaitForExit(timeoutMs))
+         {
+            p.Kill(entireProcessTree: true);
             return false;
+         }
          return p.ExitCode == 0;
       }
       catch (Exception e)
@@ -129,7 +132,10 @@ public static class Platform
          Task<string> stdout = p.StandardOutput.ReadToEndAsync();
          Task<string> stderr = p.StandardError.ReadToEndAsync();
          if (!p.WaitForExit(10000))
+         {
+            p.Kill(entireProcessTree: true);
             return null;
+         }
          // Stdout is returned only on exit code 0. A run longer than 10 seconds or any exception
          // yields null, and nothing is logged.
          return p.ExitCode == 0 ? stdout.Result : null;

@@ -147,8 +147,9 @@ internal static class Program
             File.Copy(Installation.RunningExe, installedExe, overwrite: true);
          }
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+         Log.Error($"Não foi possível atualizar a cópia instalada em {dir}", ex);
       }
 
       Process.Start(new ProcessStartInfo(installedExe) { UseShellExecute = false, WorkingDirectory = dir });
