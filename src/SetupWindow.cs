@@ -101,7 +101,7 @@ public sealed class SetupWindow : SkinWindow
          ByCount: false,
          Rate: "--",
          Eta: "--",
-         Mkt: "0 / 0"));
+         Files: "0 / 0"));
 
    private void SetStatus(Func<string> text)
    {
