@@ -36,7 +36,7 @@ public sealed class MessageDialog : Window
       // Info dialogs get a gold title; warnings and errors get the warning brush.
       IBrush titleColor = kind == DialogKind.Info ? SkinWindow.Gold : SkinWindow.Warning;
 
-      StackPanel well = new() { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
+      StackPanel buttonRow = new() { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
       for (int i = 0; i < buttons.Length; i++)
       {
          // The loop variable is copied so each click handler captures its own index, not the
@@ -59,10 +59,10 @@ public sealed class MessageDialog : Window
             IsCancel = i == buttons.Length - 1 && buttons.Length > 1,
          };
          button.Click += (_, _) => { _result = index; Close(); };
-         well.Children.Add(button);
+         buttonRow.Children.Add(button);
       }
 
-      Border stamp = new()
+      Content = new Border
       {
          BorderBrush = new SolidColorBrush(SkinWindow.DarkGold),
          BorderThickness = new Thickness(2),
@@ -74,11 +74,10 @@ public sealed class MessageDialog : Window
             {
                new TextBlock { Text = title, FontFamily = SkinWindow.SerifFont, FontSize = 20, FontWeight = FontWeight.Bold, Foreground = titleColor, TextWrapping = TextWrapping.Wrap },
                new SelectableTextBlock { Text = text, FontFamily = SkinWindow.SansFont, FontSize = 14, Foreground = SkinWindow.Cream, TextWrapping = TextWrapping.Wrap, MaxWidth = 560 },
-               well,
+               buttonRow,
             },
          },
       };
-      Content = stamp;
 
       PointerPressed += (_, e) =>
       {
