@@ -236,7 +236,7 @@ public abstract class SkinWindow : Window
     {
         // Walks up the visual tree, since the pressed element is often an icon or text inside a
         // button rather than the button itself.
-        for (var visual = source as Visual; visual != null; visual = visual.GetVisualParentSafe())
+        for (var visual = source as Visual; visual != null; visual = visual.GetVisualParent())
             if (visual is SkinButton button) return button;
         return null;
     }
@@ -445,12 +445,4 @@ public abstract class SkinWindow : Window
         FontFamily = SansFont,
         FontSize = 14
     };
-}
-
-/// <summary>
-/// A thin wrapper over GetVisualParent, used by FindButton's parent walk.
-/// </summary>
-internal static class VisualExtensions
-{
-    public static Visual? GetVisualParentSafe(this Visual visual) => visual.GetVisualParent();
 }
