@@ -17,7 +17,7 @@ using Avalonia.VisualTree;
 namespace Dreamland.Launcher;
 
 /// <summary>
-/// Bezel-less janela that paints the artwork (skin.png) behind native text
+/// Borderless window that paints the artwork (skin.png) behind native text
 /// overlays and hit areas. The artwork is a background only; the language
 /// text and every label are real text over it, clicks occur only inside the
 /// optical hit areas. Vector-style icons are drawn in code, not in the art.
@@ -35,51 +35,21 @@ public abstract class SkinWindow : Window
     /// </summary>
     const double BaseScale = 0.625;
 
-    /// <example>
-    /// Creme cor
-    /// </example>
     public static readonly Color CreamColor = Color.FromRgb(238, 226, 200);
 
-    /// <example>
-    /// Gold cor
-    /// </example>
     public static readonly Color GoldColor = Color.FromRgb(232, 184, 96);
 
     public static readonly IBrush Cream = new SolidColorBrush(CreamColor);
     public static readonly IBrush Gold = new SolidColorBrush(GoldColor);
     public static readonly IBrush DimText = new SolidColorBrush(Color.FromRgb(160, 150, 130));
     public static readonly IBrush PanelBack = new SolidColorBrush(Color.FromRgb(7, 7, 7));
-    /// <example>
-    /// DarkGold cor
-    /// </example>
     public static readonly Color DarkGold = Color.FromRgb(150, 110, 50);
-    /// <example>
-    /// DeepGold cor
-    /// </example>
     public static readonly Color DeepGold = Color.FromRgb(70, 52, 26);
-    /// <example>
-    /// Accent cor
-    /// </example>
     public static readonly IBrush Accent = new SolidColorBrush(Color.FromRgb(214, 168, 84));
-    /// <example>
-    /// Warning cor
-    /// </example>
     public static readonly IBrush Warning = new SolidColorBrush(Color.FromRgb(236, 110, 86));
-    /// <example>
-    /// Muted cor
-    /// </example>
     public static readonly IBrush Muted = new SolidColorBrush(Color.FromRgb(150, 142, 128));
-    /// <example>
-    /// Text cor
-    /// </example>
     public static readonly IBrush TextBrush = new SolidColorBrush(Color.FromRgb(232, 226, 214));
-    /// <example>
-    /// SerifFont fonte
-    /// </example>
     public static readonly FontFamily SerifFont = new FontFamily("Palatino Linotype, P052, URW Palladio L, TeX Gyre Pagella, Noto Serif, DejaVu Serif");
-    /// <example>
-    /// SansFont fonte
-    /// </example>
     public static readonly FontFamily SansFont = new FontFamily("fonts:Inter#Inter, Ubuntu, Noto Sans, DejaVu Sans");
 
     /// <summary>
@@ -88,9 +58,6 @@ public abstract class SkinWindow : Window
     /// </summary>
     protected static readonly Rect PrimarySlot = new(1112, 642, 262, 58);
     protected static readonly Rect GearSlot = new(1386, 642, 58, 58);
-    /// <example>
-    /// NewsBox caixa
-    /// </example>
     protected static readonly Rect NewsBox = new(972, 196, 478, 388);
     static readonly Rect PanelTitleArea = new(990, 120, 480, 48);
     /// <summary>

@@ -13,17 +13,11 @@ namespace Dreamland.Launcher;
 /// </summary>
 public static class SystemPackages
 {
-    /// <example>
-    /// Required campos
-    /// </example>
     public static readonly string[] Required = ["mono-complete", "libgdiplus", "zlib1g"];
 
     /// <summary>
     /// Missing packages (empty if everything is present or there's no dpkg).
     /// </summary>
-    /// <example>
-    /// Missing()
-    /// </example>
     public static List<string> Missing()
     {
         var missing = new List<string>();
