@@ -31,7 +31,7 @@ public sealed class SetupForm : SkinnedForm
       _folder.ForeColor = Cream;
       Theme.StyleButton(_browse, "", false);
       _browse.BackColor = Color.FromArgb(40, 34, 26);
-      _browse.FlatAppearance.BorderColor = Color.FromArgb(150, 110, 50);
+      _browse.FlatAppearance.BorderColor = DarkGold;
       _browse.Click += (_, _) => Browse();
       _target.ForeColor = DimText;
 
