@@ -10,7 +10,7 @@ internal static class Program
    /// work on the same install at the same time.
    /// The "Local\" prefix keeps it per-session; an abandoned mutex (crash) is accepted.
    /// </summary>
-   private const string GlobalMutex = "Local\\DreamlandLauncher";
+   private const string InstanceMutexName = "Local\\DreamlandLauncher";
 
    [STAThread]
    private static void Main(string[] args)
@@ -22,7 +22,7 @@ internal static class Program
          L.Current = L.FromCode(Preferences.Load(Installation.RunningDir).Language);
       }
 
-      using var mutex = new Mutex(false, GlobalMutex);
+      using var mutex = new Mutex(false, InstanceMutexName);
       if (!Acquire(mutex))
       {
          MessageBox.Show(L.AlreadyOpen, "Dreamland", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -40,7 +40,7 @@ internal static class Program
    }
 
    /// <summary>
-   /// Takes the global instance mutex. The wait is bounded on purpose: a second launch
+   /// Takes the instance mutex. The wait is bounded on purpose: a second launch
    /// queues briefly behind the one already doing the work instead of giving up at once.
    /// </summary>
    private static bool Acquire(Mutex mutex)
