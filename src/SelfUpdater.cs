@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using Dreamland.Launcher;
 using Dreamland.Shared;
 
 namespace Dreamland.Launcher;

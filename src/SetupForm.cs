@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Dreamland.Launcher;
 
 namespace Dreamland.Launcher;
 
