@@ -21,8 +21,8 @@ public sealed class App : Application
       Styles.Add(new FluentTheme());
       // Overriding the Fluent accent keys recolours every control the theme draws with its accent.
       Resources["SystemAccentColor"] = Color.FromRgb(0xD6, 0xA8, 0x54);
-      Resources["SystemAccentColorLight1"] = Color.FromRgb(0xE8, 0xB8, 0x60);
-      Resources["SystemAccentColorDark1"] = Color.FromRgb(0x96, 0x6E, 0x32);
+      Resources["SystemAccentColorLight1"] = SkinWindow.GoldColor;
+      Resources["SystemAccentColorDark1"] = SkinWindow.DarkGold;
    }
 
    public override void OnFrameworkInitializationCompleted()
